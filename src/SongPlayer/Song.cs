@@ -6,6 +6,16 @@ using MidiPlayerTK;
 
 namespace SongPlayer
 {
+    /// <summary>One note of a tune: when it starts and ends, in milliseconds, its MIDI pitch and
+    /// its channel (counted from 0).</summary>
+    internal struct SongNote
+    {
+        public float Start;
+        public float End;
+        public int Pitch;
+        public int Channel;
+    }
+
     /// <summary>
     /// One part of a tune: the tracks merged into one sequence of notes, which is
     /// what goes on one instrument.

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using HarmonyLib;
+using OnTogetherMods.Shared;
 using UnityEngine;
 
 namespace SongPlayer
@@ -21,6 +24,151 @@ namespace SongPlayer
             "..KKKKYK.KKKKYK.", ".KWYYYYKKWYYYYK.", ".KYYYYyKKYYYYyK.",
             "..KKKKK..KKKKK..", "................", "................",
         };
+    }
+
+    /// <summary>
+    /// The song window. While the player sits at an instrument it lists the songs, plays the one
+    /// picked on that instrument through Performer, and keeps clicks on it off the game.
+    /// </summary>
+    internal sealed class SongWindow : MonoBehaviour
+    {
+        private const int WindowId = 0x50e6;
+        private const float Width = 320f;
+        private const float RowHeight = 24f;
+
+        /// <summary>The live window.</summary>
+        public static SongWindow Instance { get; private set; }
+
+        /// <summary>The MusicManager of the last EquipInstrument.</summary>
+        public static MusicManager Music;
+
+        /// <summary>Whether the pointer is over the open window, whose clicks the game mustn't get.</summary>
+        public static bool IsMouseOver => Instance != null && Instance._shown && ClickBlocker.MouseIn(Instance._rect);
+
+        private readonly Performer _performer = new Performer();
+        private ClickBlocker _blocker;
+        private Rect _rect;
+        private Vector2 _scroll;
+        private bool _shown;
+        /// <summary>The song files, read each time the window opens.</summary>
+        private List<string> _files = new List<string>();
+        private Song _song;
+        /// <summary>The song's parts for the instrument it plays on, and the one picked.</summary>
+        private List<SongPart> _parts;
+        private int _part;
+        private InstrumentType _instrument;
+        private string _error;
+
+        public bool AtInstrument => Plugin.Settings.Enabled.Value && Music != null && Music.IsSitting;
+
+        /// <summary>The song that plays, or null.</summary>
+        public string PlayingName => _performer.IsPlaying ? _song.Name : null;
+
+        private void Awake()
+        {
+            Instance = this;
+            _blocker = new ClickBlocker("SongPlayer ClickBlocker");
+            _rect = new Rect(Screen.width - Width - 20f, 80f, Width, 0f);
+            Settings settings = Plugin.Settings;
+            IconBar.Add(Plugin.PluginName, Icon.Pixels, () => settings.ShowIcon.Value, () => settings.Enabled.Value,
+                () => settings.Enabled.Value = !settings.Enabled.Value);
+        }
+
+        private void OnDestroy()
+        {
+            _performer.Stop();
+            _blocker.Destroy();
+            if (Instance == this) Instance = null;
+        }
+
+        private void Update()
+        {
+            bool at = AtInstrument;
+            if (_performer.IsPlaying)
+            {
+                // With the instrument gone there is nothing to let go of keys on.
+                if (Music == null) _performer.Forget();
+                else if (!at) _performer.Stop();
+                else _performer.Tick(Plugin.Settings.MaxNotesAtOnce.Value);
+            }
+            if (at && !_shown) _files = SongFiles();
+            _shown = at;
+            _blocker.Update(_shown, _rect);
+        }
+
+        private void OnGUI()
+        {
+            if (_shown) _rect = GUILayout.Window(WindowId, new Rect(_rect.x, _rect.y, Width, 0f), DrawWindow, Plugin.PluginName);
+        }
+
+        private void DrawWindow(int id)
+        {
+            if (_files.Count == 0)
+                GUILayout.Label("No songs yet. Put .mid files in " + Plugin.Settings.Folder() + ".");
+            else
+            {
+                int rows = Mathf.Min(_files.Count, Plugin.Settings.VisibleRows.Value);
+                _scroll = GUILayout.BeginScrollView(_scroll, GUILayout.Height(rows * RowHeight));
+                foreach (string file in _files)
+                    if (GUILayout.Button(Path.GetFileNameWithoutExtension(file), GUILayout.Height(RowHeight)))
+                        CommandPlay(file);
+                GUILayout.EndScrollView();
+            }
+
+            if (PlayingName != null)
+            {
+                GUILayout.Label("Playing: " + PlayingName);
+                for (int i = 0; i < _parts.Count; i++)
+                    if (GUILayout.Toggle(i == _part, _parts[i].Label) && i != _part) PickPart(i);
+                if (GUILayout.Button("Stop")) _performer.Stop();
+            }
+            if (_error != null) GUILayout.Label(_error);
+        }
+
+        /// <summary>The .mid files in the songs folder, ordered by name.</summary>
+        public List<string> SongFiles()
+        {
+            string folder = Plugin.Settings.Folder();
+            if (!Directory.Exists(folder)) return new List<string>();
+            return Directory.GetFiles(folder, "*.mid")
+                .OrderBy(Path.GetFileNameWithoutExtension, StringComparer.OrdinalIgnoreCase).ToList();
+        }
+
+        /// <summary>Plays a song on the instrument being sat at: the drum part on the drum set,
+        /// else all the melodic parts until another is picked.</summary>
+        /// <returns>Why it can't, or null.</returns>
+        public string CommandPlay(string file)
+        {
+            _performer.Stop();
+            string name = Path.GetFileNameWithoutExtension(file);
+            Song song = Song.Load(file, out string error);
+            if (song == null) return _error = name + " " + error + ".";
+
+            _instrument = Music.CurrentInstrument;
+            _parts = _instrument != InstrumentType.DrumSet ? song.MelodicParts
+                : song.DrumPart != null ? new List<SongPart> { song.DrumPart } : new List<SongPart>();
+            if (_parts.Count == 0) return _error = name + " has no part for the " + _instrument + ".";
+
+            _song = song;
+            _part = 0;
+            _performer.Play(Music, _instrument, _parts[0].Notes, 0f);
+            return _error = null;
+        }
+
+        /// <summary>Switches to another part, going on from the same point in the song.</summary>
+        private void PickPart(int part)
+        {
+            _part = part;
+            _performer.Play(Music, _instrument, _parts[part].Notes, _performer.PositionMs);
+        }
+
+        /// <summary>Whether anything was playing.</summary>
+        public bool CommandStop()
+        {
+            bool playing = _performer.IsPlaying;
+            _performer.Stop();
+            return playing;
+        }
     }
 
     /// <summary>
