@@ -9,7 +9,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
     public enum RenderMode { ScreenSpaceOverlay }
     public enum FilterMode { Point }
 
@@ -113,14 +113,9 @@ namespace UnityEngine
         public Vector2 anchorMin, anchorMax, pivot, anchoredPosition, sizeDelta;
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
+    public class MonoBehaviour : Component { }
 
-    public class MonoBehaviour : Behaviour { }
-
-    public sealed class Canvas : Behaviour
+    public sealed class Canvas : Component
     {
         public RenderMode renderMode;
         public int sortingOrder;
@@ -243,7 +238,7 @@ namespace UnityEngine
 
         internal static void Send(Component component, string message)
         {
-            if (component == null || component is Behaviour behaviour && !behaviour.enabled && message != "OnDestroy") return;
+            if (component == null) return;
             for (Type type = component.GetType(); type != typeof(Component); type = type.BaseType)
             {
                 MethodInfo method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
@@ -257,9 +252,9 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
-    public sealed class GraphicRaycaster : Behaviour { }
+    public sealed class GraphicRaycaster : Component { }
     public sealed class CanvasRenderer : Component { }
-    public sealed class Image : Behaviour
+    public sealed class Image : Component
     {
         public Color color;
     }
