@@ -89,9 +89,10 @@ internal static class Program
         }
     }
 
-    /// <summary>The command's entry, read from the AppDomain table as the shell mod reads it.</summary>
-    private static object[] Entry(string name) =>
-        (AppDomain.CurrentDomain.GetData(ShellLink.CommandsKey) as Hashtable)?[name.ToLowerInvariant()] as object[];
+    /// <summary>The command table, read from the AppDomain as the shell mod reads it.</summary>
+    private static Hashtable Table => AppDomain.CurrentDomain.GetData(ShellLink.CommandsKey) as Hashtable;
+
+    private static object[] Entry(string name) => Table?[name.ToLowerInvariant()] as object[];
 
     /// <summary>What the shell offers for the last word of the line: command names for the first
     /// word, else what the command's Complete gives.</summary>
@@ -101,7 +102,7 @@ internal static class Program
         string last = words[^1];
         string[] args = words.Skip(1).ToArray();
         string[] offers = args.Length == 0
-            ? (AppDomain.CurrentDomain.GetData(ShellLink.CommandsKey) as Hashtable)?.Keys.Cast<string>().ToArray()
+            ? Table?.Keys.Cast<string>().ToArray()
             : (Entry(words[0])?[ShellLink.CompleteIndex] as Func<string[], int, string[]>)?.Invoke(args, args.Length - 1);
         return (offers ?? new string[0]).Where(o => o.StartsWith(last, StringComparison.OrdinalIgnoreCase)).ToArray();
     }
