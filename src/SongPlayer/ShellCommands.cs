@@ -42,7 +42,7 @@ namespace SongPlayer
                     : "! Song Player is switched off. Click its icon (or open songplayer) to switch it on.";
 
             // "song play" with no name leaves typed empty, and Find then asks which song.
-            IEnumerable<string> words = Is(args[0], "play") ? args.Skip(1) : (IEnumerable<string>)args;
+            IEnumerable<string> words = Is(args[0], "play") ? args.Skip(1) : args;
             // Words are joined with single spaces, so a name with runs of spaces can't match
             // exactly.
             string typed = string.Join(" ", words);

@@ -98,7 +98,7 @@ namespace SongPlayer
                     {
                         Start   = ev.RealTime,
                         // A few files have notes with no length at all.
-                        End     = ev.RealTime + Math.Max((float)ev.Duration, MinNoteMs),
+                        End     = ev.RealTime + Math.Max(ev.Duration, MinNoteMs),
                         Pitch   = ev.Value,
                         Channel = ev.Channel
                     });

@@ -67,7 +67,7 @@ namespace OnTogetherMods.Shared
         }
 
         /// <summary>The shared command table, created on first use.</summary>
-        public static System.Collections.Hashtable Table()
+        public static Hashtable Table()
         {
             // Anything under the key that isn't a Hashtable is replaced by a new, empty table.
             Hashtable table = AppDomain.CurrentDomain.GetData(CommandsKey) as Hashtable;
