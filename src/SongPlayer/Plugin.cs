@@ -35,7 +35,7 @@ namespace SongPlayer
             _host.AddComponent<SongWindow>();
 
             ShellCommands.Register();
-            Log.LogInfo("Song Player 0.2.5 loaded. Sit at an instrument to open the song list. Songs folder: " + Settings.Folder());
+            Log.LogInfo(PluginName + " " + PluginVersion + " loaded. Sit at an instrument to open the song list. Songs folder: " + Settings.Folder());
         }
 
         private void OnDestroy()

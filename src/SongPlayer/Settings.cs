@@ -23,7 +23,7 @@ namespace SongPlayer
                 "Folder the song list reads .mid files from. Leave empty to use Music\\On-Together.");
             MaxNotesAtOnce = config.Bind("Songs", "MaxNotesAtOnce", 6, new ConfigDescription(
                 "The most keys held down at the same time. Extra notes in big chords are skipped, which keeps busy songs from sounding muddy.",
-                new AcceptableValueRange<int>(1, 13)));
+                new AcceptableValueRange<int>(1, Performer.KeyCount)));
             VisibleRows = config.Bind("Display", "VisibleRows", 6, new ConfigDescription(
                 "How many songs the window shows before it scrolls.",
                 new AcceptableValueRange<int>(3, 15)));

@@ -15,7 +15,7 @@ namespace SongPlayer
     {
         public static void Register()
         {
-            ShellLink.Add("song", "Song Player", "song [name | play <name> | stop]",
+            ShellLink.Add("song", Plugin.PluginName, "song [name | play <name> | stop]",
                 "song lists the songs in your songs folder. song <name> (or song play <name>, or its number) plays one on the instrument you're sitting at; song stop stops it. Others hear it too.",
                 Run, Complete);
         }
