@@ -3,7 +3,6 @@
 // from standard input (see the README). It prints the screen's text whenever it changes, each key
 // the game plays and lets go, and the log.
 using System;
-using System.Collections;
 using System.Globalization;
 using System.Linq;
 using BepInEx;
@@ -89,10 +88,8 @@ internal static class Program
         }
     }
 
-    /// <summary>The command table, read from the AppDomain as the shell mod reads it.</summary>
-    private static Hashtable Table => AppDomain.CurrentDomain.GetData(ShellLink.CommandsKey) as Hashtable;
-
-    private static object[] Entry(string name) => Table?[name.ToLowerInvariant()] as object[];
+    /// <summary>A command's entry, read through the shell mod's own copy of ShellLink.</summary>
+    private static object[] Entry(string name) => ShellLink.Table()[name.ToLowerInvariant()] as object[];
 
     /// <summary>What the shell offers for the last word of the line: command names for the first
     /// word, else what the command's Complete gives.</summary>
@@ -102,7 +99,7 @@ internal static class Program
         string last = words[^1];
         string[] args = words.Skip(1).ToArray();
         string[] offers = args.Length == 0
-            ? Table?.Keys.Cast<string>().ToArray()
+            ? ShellLink.Table().Keys.Cast<string>().ToArray()
             : (Entry(words[0])?[ShellLink.CompleteIndex] as Func<string[], int, string[]>)?.Invoke(args, args.Length - 1);
         return (offers ?? new string[0]).Where(o => o.StartsWith(last, StringComparison.OrdinalIgnoreCase)).ToArray();
     }
